@@ -247,6 +247,20 @@ namespace HPVFDtest
 			this.Close();
 		}
 
+		/// <summary>
+		/// Lists the serial ports in COMList from index 0 and clears the entries after them, so a
+		/// display unplugged since the last scan is no longer written to.
+		/// </summary>
+		private void scanPort()
+		{
+			this.comname = SerialPort.GetPortNames();
+			this.portcount = this.comname.Length;
+			for (int i = 0; i < this.COMList.Length; i++)
+			{
+				this.COMList[i] = ((i < this.portcount) ? this.comname[i] : null);
+			}
+		}
+
 		private void bkdo(object sender, DoWorkEventArgs e)
 		{
 			try
@@ -268,7 +282,7 @@ namespace HPVFDtest
 			}
 			catch (IOException)
 			{
-				MessageBox.Show("Decive connect error");
+				MessageBox.Show("Device connect error");
 				this.checkreturn = false;
 				return;
 			}
