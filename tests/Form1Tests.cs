@@ -58,6 +58,8 @@ namespace HPVFDtest.Tests
 		{
 			using (Form1 form = Form1Tests.Open())
 			{
+				form.Controls["textBox1"].Text = "Before";
+				Form1Tests.Click(form, "button2");
 				Form1Tests.Click(form, "button1");
 				Assert.False(form.Controls["button2"].Enabled);
 				Assert.False(form.Controls["button3"].Enabled);
@@ -78,7 +80,7 @@ namespace HPVFDtest.Tests
 					? Form1Tests.Bytes(new byte[] { 28, 55 }, Enumerable.Repeat((byte)255, 1280).ToArray(), new byte[] { 13 })
 					: Form1Tests.Bytes(Enumerable.Repeat((byte)219, 40).ToArray(), new byte[] { 31, 0 });
 				byte[] cycle = Form1Tests.Bytes(dots, Reset);
-				byte[] expected = Form1Tests.Bytes(Reset, "Display Point Test", Reset, cycle, cycle, cycle, Reset, "                               Finish...", Clear, "Again");
+				byte[] expected = Form1Tests.Bytes(Clear, "Before", Reset, "Display Point Test", Reset, cycle, cycle, cycle, Reset, "                               Finish...", Clear, "Again");
 				Assert.Equal(expected, this.Received(this.displays[i]));
 			}
 		}
