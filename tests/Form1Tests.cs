@@ -47,9 +47,9 @@ namespace HPVFDtest.Tests
 				form.Controls["textBox1"].Text = "World";
 				Form1Tests.Click(form, "button2");
 			}
-			foreach (string port in this.displays)
+			for (int i = 0; i < this.displays.Length; i++)
 			{
-				Assert.Equal(Form1Tests.Bytes(Clear, "Hello", "World"), this.Received(port));
+				Assert.Equal(Form1Tests.Bytes(Clear, "Hello", "World"), this.Received(i));
 			}
 		}
 
@@ -81,7 +81,7 @@ namespace HPVFDtest.Tests
 					: Form1Tests.Bytes(Enumerable.Repeat((byte)219, 40).ToArray(), new byte[] { 31, 0 });
 				byte[] cycle = Form1Tests.Bytes(dots, Reset);
 				byte[] expected = Form1Tests.Bytes(Clear, "Before", Reset, "Display Point Test", Reset, cycle, cycle, cycle, Reset, "                               Finish...", Clear, "Again");
-				Assert.Equal(expected, this.Received(this.displays[i]));
+				Assert.Equal(expected, this.Received(i));
 			}
 		}
 
@@ -92,9 +92,9 @@ namespace HPVFDtest.Tests
 			Form1Tests.Click(form, "button3");
 			Application.DoEvents();
 			Assert.True(form.IsDisposed);
-			foreach (string port in this.displays)
+			for (int i = 0; i < this.displays.Length; i++)
 			{
-				Assert.Equal(Reset, this.Received(port));
+				Assert.Equal(Reset, this.Received(i));
 			}
 		}
 
@@ -115,10 +115,9 @@ namespace HPVFDtest.Tests
 				Form1Tests.Click(form, "button3");
 				Application.DoEvents();
 				Assert.True(form.IsDisposed);
-				foreach (string port in this.displays)
+				for (int i = 0; i < this.displays.Length; i++)
 				{
-					bool before = Array.IndexOf(this.displays, port) < bad;
-					Assert.Equal(before ? Form1Tests.Bytes(Clear, "Lost", "Back", Reset) : Form1Tests.Bytes(Clear, "Back", Reset), this.Received(port));
+					Assert.Equal((i < bad) ? Form1Tests.Bytes(Clear, "Lost", "Back", Reset) : Form1Tests.Bytes(Clear, "Back", Reset), this.Received(i));
 				}
 			}
 			finally
@@ -152,16 +151,16 @@ namespace HPVFDtest.Tests
 		/// <summary>
 		/// What the display got since the test began, once its file has stopped growing.
 		/// </summary>
-		private byte[] Received(string port)
+		private byte[] Received(int index)
 		{
-			string file = this.FileOf(port);
+			string file = this.FileOf(this.displays[index]);
 			long size = -1;
 			while (size != new FileInfo(file).Length)
 			{
 				size = new FileInfo(file).Length;
 				Thread.Sleep(300);
 			}
-			return File.ReadAllBytes(file).Skip((int)this.marks[Array.IndexOf(this.displays, port)]).ToArray();
+			return File.ReadAllBytes(file).Skip((int)this.marks[index]).ToArray();
 		}
 	}
 }
