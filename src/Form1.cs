@@ -189,11 +189,12 @@ namespace HPVFDtest
 							this.serialPort1.Close();
 							this.btn2click = false;
 						}
-						catch (IOException)
+						catch (Exception ex) when (ex is IOException || ex is TimeoutException)
 						{
+							this.serialPort1.Close();
 							this.btn2click = false;
-							// An IOException stops the remaining ports. btn2click is reset so the
-							// button can be used again.
+							// An IOException or a write timeout stops the remaining ports. The port is
+							// closed and btn2click reset, so the button can be used again.
 							break;
 						}
 						this.Displaybtn[i] = 1;
@@ -211,8 +212,9 @@ namespace HPVFDtest
 							this.btn2click = false;
 						}
 					}
-					catch (IOException)
+					catch (Exception ex) when (ex is IOException || ex is TimeoutException)
 					{
+						this.serialPort1.Close();
 						this.btn2click = false;
 						break;
 					}
@@ -240,8 +242,9 @@ namespace HPVFDtest
 						this.serialPort1.Close();
 					}
 				}
-				catch (IOException)
+				catch (Exception ex) when (ex is IOException || ex is TimeoutException)
 				{
+					this.serialPort1.Close();
 				}
 			}
 			this.Close();
@@ -405,11 +408,12 @@ namespace HPVFDtest
 
 		/// <summary>
 		/// Runs after the worker ends. When checkreturn is false, the worker has already reported
-		/// an IOException, so only the port is closed here.
+		/// an IOException; when e.Error is set, another exception ended it. Either way only the port
+		/// is closed here.
 		/// </summary>
 		private void bkfin(object sender, RunWorkerCompletedEventArgs e)
 		{
-			bool flag = this.checkreturn;
+			bool flag = this.checkreturn && e.Error == null;
 			bool flag2 = flag;
 			if (flag2)
 			{
@@ -428,16 +432,13 @@ namespace HPVFDtest
 							this.serialPort1.Write("                               Finish...");
 							this.serialPort1.Close();
 						}
-						catch (IOException)
+						catch (Exception ex) when (ex is IOException || ex is TimeoutException)
 						{
 							// A write can fail after Open, which leaves the port open. It is
 							// closed here so the next PortName can be assigned.
 							bool isOpen = this.serialPort1.IsOpen;
 							if (isOpen)
 							{
-								this.serialPort1.Write(this.clearbuff, 0, 2);
-								this.serialPort1.Write(this.origbuff, 0, 3);
-								this.serialPort1.Write("                               Finish...");
 								this.serialPort1.Close();
 							}
 						}
