@@ -16,14 +16,11 @@ namespace HPVFDtest
 
 		protected override void Dispose(bool disposing)
 		{
-			bool flag = disposing;
-			if (flag)
+			if (disposing)
 			{
-				IContainer container = this.components;
-				bool flag2 = container != null;
-				if (flag2)
+				if (this.components != null)
 				{
-					container.Dispose();
+					this.components.Dispose();
 				}
 			}
 			base.Dispose(disposing);
@@ -170,11 +167,9 @@ namespace HPVFDtest
 				{
 					// A port gets cleared once before its first text. Displaybtn[i] = 1 skips that
 					// clear on later clicks until bkfin resets the flags.
-					bool flag3 = this.Displaybtn[i] == 0;
-					if (flag3)
+					if (this.Displaybtn[i] == 0)
 					{
-						bool flag4 = !string.IsNullOrEmpty(this.COMList[i]);
-						if (!flag4)
+						if (string.IsNullOrEmpty(this.COMList[i]))
 						{
 							continue;
 						}
@@ -201,9 +196,7 @@ namespace HPVFDtest
 					}
 					try
 					{
-						bool flag5 = !string.IsNullOrEmpty(this.COMList[i]);
-						bool flag6 = flag5;
-						if (flag6)
+						if (!string.IsNullOrEmpty(this.COMList[i]))
 						{
 							this.serialPort1.PortName = this.COMList[i];
 							this.serialPort1.Open();
@@ -231,9 +224,7 @@ namespace HPVFDtest
 			{
 				try
 				{
-					bool flag = !string.IsNullOrEmpty(this.COMList[i]);
-					bool flag2 = flag;
-					if (flag2)
+					if (!string.IsNullOrEmpty(this.COMList[i]))
 					{
 						this.serialPort1.PortName = this.COMList[i];
 						this.serialPort1.Open();
@@ -270,9 +261,7 @@ namespace HPVFDtest
 			{
 				for (int i = 0; i < this.COMList.Length; i++)
 				{
-					bool flag = !string.IsNullOrEmpty(this.COMList[i]);
-					bool flag2 = flag;
-					if (flag2)
+					if (!string.IsNullOrEmpty(this.COMList[i]))
 					{
 						this.serialPort1.PortName = this.COMList[i];
 						this.serialPort1.Open();
@@ -296,8 +285,7 @@ namespace HPVFDtest
 			}
 			for (int j = 0; j < this.COMList.Length; j++)
 			{
-				bool flag3 = !string.IsNullOrEmpty(this.COMList[j]);
-				if (flag3)
+				if (!string.IsNullOrEmpty(this.COMList[j]))
 				{
 					try
 					{
@@ -322,31 +310,26 @@ namespace HPVFDtest
 				{
 					for (int l = 0; l < 5; l++)
 					{
-						bool flag4 = !string.IsNullOrEmpty(this.COMList[l]);
-						if (flag4)
+						if (!string.IsNullOrEmpty(this.COMList[l]))
 						{
 							this.serialPort1.PortName = this.COMList[l];
 							// Port index 1 gets a different sequence: a 2-byte prefix, 160 × 8 =
 							// 1280 bytes of 255, then a 1-byte terminator.
-							bool flag5 = l == 1;
-							if (flag5)
+							if (l == 1)
 							{
 								this.serialPort1.Open();
-								bool isOpen = this.serialPort1.IsOpen;
-								if (isOpen)
+								if (this.serialPort1.IsOpen)
 								{
 									this.serialPort1.Write(this.LDwritebuff1, 0, 2);
 								}
 								for (int m = 0; m < 160; m++)
 								{
-									bool isOpen2 = this.serialPort1.IsOpen;
-									if (isOpen2)
+									if (this.serialPort1.IsOpen)
 									{
 										this.serialPort1.Write(this.LDwritebuff2, 0, 8);
 									}
 								}
-								bool isOpen3 = this.serialPort1.IsOpen;
-								if (isOpen3)
+								if (this.serialPort1.IsOpen)
 								{
 									this.serialPort1.Write(this.LDwritebuff3, 0, 1);
 								}
@@ -382,8 +365,7 @@ namespace HPVFDtest
 				{
 					for (int i2 = 0; i2 < this.COMList.Length; i2++)
 					{
-						bool flag6 = !string.IsNullOrEmpty(this.COMList[i2]);
-						if (flag6)
+						if (!string.IsNullOrEmpty(this.COMList[i2]))
 						{
 							this.serialPort1.PortName = this.COMList[i2];
 							this.serialPort1.Open();
@@ -413,15 +395,11 @@ namespace HPVFDtest
 		/// </summary>
 		private void bkfin(object sender, RunWorkerCompletedEventArgs e)
 		{
-			bool flag = this.checkreturn && e.Error == null;
-			bool flag2 = flag;
-			if (flag2)
+			if (this.checkreturn && e.Error == null)
 			{
 				for (int i = 0; i < this.COMList.Length; i++)
 				{
-					bool flag3 = !string.IsNullOrEmpty(this.COMList[i]);
-					bool flag4 = flag3;
-					if (flag4)
+					if (!string.IsNullOrEmpty(this.COMList[i]))
 					{
 						try
 						{
@@ -436,8 +414,7 @@ namespace HPVFDtest
 						{
 							// A write can fail after Open, which leaves the port open. It is
 							// closed here so the next PortName can be assigned.
-							bool isOpen = this.serialPort1.IsOpen;
-							if (isOpen)
+							if (this.serialPort1.IsOpen)
 							{
 								this.serialPort1.Close();
 							}
@@ -449,9 +426,7 @@ namespace HPVFDtest
 			{
 				try
 				{
-					bool isOpen2 = this.serialPort1.IsOpen;
-					bool flag5 = isOpen2;
-					if (flag5)
+					if (this.serialPort1.IsOpen)
 					{
 						this.serialPort1.Close();
 					}
