@@ -279,8 +279,8 @@ namespace HPVFDtest
 				return;
 			}
 			// This busy-wait runs on the worker thread, so the form keeps painting.
-			double clock = Module1.clock();
-			while (Module1.clock() - clock <= 1500.0)
+			double textShown = Module1.clock();
+			while (Module1.clock() - textShown <= 1500.0)
 			{
 			}
 			for (int j = 0; j < this.COMList.Length; j++)
@@ -337,15 +337,14 @@ namespace HPVFDtest
 							}
 							else
 							{
-								byte[] setDow = new byte[2];
-								setDow[0] = 31;
-								byte[] daybuff = setDow;
+								byte[] endbuff = new byte[2];
+								endbuff[0] = 31;
 								this.serialPort1.Open();
 								for (int n = 0; n < 5; n++)
 								{
 									this.serialPort1.Write(this.writebuff, 0, 8);
 								}
-								this.serialPort1.Write(daybuff, 0, 2);
+								this.serialPort1.Write(endbuff, 0, 2);
 								this.serialPort1.Close();
 							}
 						}
@@ -357,17 +356,17 @@ namespace HPVFDtest
 					this.checkreturn = false;
 					break;
 				}
-				double clock2 = Module1.clock();
-				while (Module1.clock() - clock2 <= 2000.0)
+				double dotsShown = Module1.clock();
+				while (Module1.clock() - dotsShown <= 2000.0)
 				{
 				}
 				try
 				{
-					for (int i2 = 0; i2 < this.COMList.Length; i2++)
+					for (int i = 0; i < this.COMList.Length; i++)
 					{
-						if (!string.IsNullOrEmpty(this.COMList[i2]))
+						if (!string.IsNullOrEmpty(this.COMList[i]))
 						{
-							this.serialPort1.PortName = this.COMList[i2];
+							this.serialPort1.PortName = this.COMList[i];
 							this.serialPort1.Open();
 							this.serialPort1.Write(this.clearbuff, 0, 2);
 							this.serialPort1.Write(this.origbuff, 0, 3);
@@ -381,8 +380,8 @@ namespace HPVFDtest
 					this.checkreturn = false;
 					break;
 				}
-				double clock3 = Module1.clock();
-				while (Module1.clock() - clock3 <= 1000.0)
+				double dotsCleared = Module1.clock();
+				while (Module1.clock() - dotsCleared <= 1000.0)
 				{
 				}
 			}
